@@ -178,7 +178,8 @@ internal static class NeonSign
         // Otherwise a second Build in the same frame would Find the dying part again.
         if (old != null) { old.SetParent(null, false); UnityEngine.Object.Destroy(old.gameObject); }
         old = root.Find("NeonTubes");
-        if (old != null) { old.SetParent(null, false); UnityEngine.Object.Destroy(old.gameObject); }
+        // A mesh made in code outlives its object, so the tube mesh is destroyed as well.
+        if (old != null) { old.SetParent(null, false); UnityEngine.Object.Destroy(old.GetComponent<MeshFilter>()?.sharedMesh); UnityEngine.Object.Destroy(old.gameObject); }
         old = root.Find("NeonGlow");
         if (old != null) { old.SetParent(null, false); UnityEngine.Object.Destroy(old.gameObject); }
 

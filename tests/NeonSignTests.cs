@@ -60,9 +60,11 @@ public class NeonSignTests
         p.Text = "  ";
         w.Frame();
         Assert.Same(tubes, World.Part(p, "NeonTubes"));
+        var mesh = tubes.gameObject.GetComponent<MeshFilter>()!.sharedMesh!;
         p.Text = "HI";
         w.Frame();
         Assert.NotSame(tubes, World.Part(p, "NeonTubes"));
+        Assert.True(mesh.destroyed);
     }
 
     [Fact]

@@ -89,12 +89,14 @@ namespace UnityEngine
         private static int _next;
         private readonly int _id = ++_next;
         public string name = "";
+        public bool destroyed { get; internal set; }
         public int GetInstanceID() => _id;
 
-        /// <summary>A GameObject is detached and marked destroyed; a Component leaves its GameObject.</summary>
+        /// <summary>Marks the object destroyed; a GameObject is detached and a Component leaves its GameObject.</summary>
         public static void Destroy(Object? o)
         {
-            if (o is GameObject g) { g.transform.SetParent(null, false); g.destroyed = true; }
+            if (o != null) o.destroyed = true;
+            if (o is GameObject g) g.transform.SetParent(null, false);
             else if (o is Component c) c.gameObject.components.Remove(c);
         }
     }
@@ -102,7 +104,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
-        public bool destroyed { get; internal set; }
         public int layer;
         public Transform transform { get; }
 
@@ -131,6 +132,7 @@ namespace UnityEngine
     {
         public GameObject gameObject = null!;
         public Transform transform => gameObject.transform;
+        public T? GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
     }
 
     public sealed class Transform : Component
