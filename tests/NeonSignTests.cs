@@ -8,7 +8,7 @@ namespace NeonSigns.Tests;
 public class NeonSignTests
 {
     [Fact]
-    public void J1_NewSignReadsOpenInPink()
+    public void NewSignReadsOpenInPink()
     {
         var p = new World().Place();
         var back = World.Part(p, "NeonBack");
@@ -23,7 +23,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J2_PlacedSignIsRecordedInTheSaveFile()
+    public void PlacedSignIsRecordedInTheSaveFile()
     {
         var p = new World().Place();
         Assert.Contains(p, Placement.All);
@@ -32,7 +32,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J3_SignShowsItsOwnWordsAndColour()
+    public void SignShowsItsOwnWordsAndColour()
     {
         var w = new World();
         var p = w.Place();
@@ -68,7 +68,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J4_LookingAtASignDrawsItsHint()
+    public void LookingAtASignDrawsItsHint()
     {
         var w = new World();
         w.Place();
@@ -78,7 +78,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J5_ViewKeyOpensTheMenu()
+    public void ViewKeyOpensTheMenu()
     {
         var w = new World();
         w.Place();
@@ -90,7 +90,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J6_TypingEditsTheWordsAndEnterSaves()
+    public void TypingEditsTheWordsAndEnterSaves()
     {
         var w = new World();
         var p = w.Place();
@@ -135,7 +135,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J7_MenuShowsPreviewSwatchesAndButtons()
+    public void MenuShowsPreviewSwatchesAndButtons()
     {
         var w = new World();
         w.Place();
@@ -152,7 +152,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J8_SaveStoresWordsAndColourAndLogsThem()
+    public void SaveStoresWordsAndColourAndLogsThem()
     {
         var w = new World();
         var p = w.Place();
@@ -185,7 +185,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J9_SavedSignsComeBackWithTheNextScene()
+    public void SavedSignsComeBackWithTheNextScene()
     {
         var w = new World();
         var p = w.Place();
@@ -204,7 +204,7 @@ public class NeonSignTests
     [InlineData("sleep")]
     [InlineData("die")]
     [InlineData("gone")]
-    public void J10_MenuClosesWithoutSavingWhenThePlayerIsOut(string what)
+    public void MenuClosesWithoutSavingWhenThePlayerIsOut(string what)
     {
         var w = new World();
         var p = w.Place();
@@ -221,7 +221,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J11_HoldingRightClickPicksTheSignUp()
+    public void HoldingRightClickPicksTheSignUp()
     {
         var w = new World();
         var p = w.Place();
@@ -236,7 +236,7 @@ public class NeonSignTests
     }
 
     [Fact]
-    public void J12_PublicRules()
+    public void PublicRules()
     {
         Assert.Equal("OPEN", NeonSign.Clean(null));
         Assert.Equal("OPEN", NeonSign.Clean(" \n"));
