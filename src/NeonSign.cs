@@ -375,8 +375,7 @@ internal static class NeonSign
 
     public static bool TryUse(Placed p, out string hint)
     {
-        string more = "    [Hold Right Click] Pick up";
-        hint = $"Neon sign: \"{Clean(p.Text).Replace('\n', ' ')}\"    [{Core.ViewKey}] Change the words or colour{more}";
+        hint = $"Neon sign: \"{Clean(p.Text).Replace('\n', ' ')}\"    [{Core.ViewKey}] Change the words or colour    [Hold Right Click] Pick up";
         if (InputUtil.Down(Core.ViewKey)) Begin(p);
         return true;
     }
